@@ -52,9 +52,9 @@ namespace ZenroRa
             //ga send screen
             GoogleAnalyticsSender googleSender;
             googleSender = new GoogleAnalyticsSender();
-            googleSender.EventCategory = Engine.StatsEnumTypes.ConvertEnumToStr(Engine.StatsEnumTypes.Categories.SCREEN);
-            googleSender.EventAction = Engine.StatsEnumTypes.ConvertEnumToStr(Engine.StatsEnumTypes.Actions.DISPLAY);
-            googleSender.EventLabel = Engine.StatsEnumTypes.ConvertEnumToStr(Engine.StatsEnumTypes.Screens.CGU);
+            googleSender.EventCategory = StatsEnumTypes.ConvertEnumToStr(StatsEnumTypes.Categories.SCREEN);
+            googleSender.EventAction = StatsEnumTypes.ConvertEnumToStr(StatsEnumTypes.Actions.DISPLAY);
+            googleSender.EventLabel = StatsEnumTypes.ConvertEnumToStr(StatsEnumTypes.Screens.CGU);
             foreach (SoftwareData.Software mySoft in softList)
             {
                 if (mySoft.SoftType == SoftwareData.Software.SoftwareType.E_MAIN)
@@ -63,7 +63,7 @@ namespace ZenroRa
                 }
                 else if (mySoft.SoftType == SoftwareData.Software.SoftwareType.E_OPTIONAL)
                 {
-                    if (googleSender.OptionalSoft1 == "none")
+                    if (string.IsNullOrEmpty(googleSender.OptionalSoft1))
                     {
                         googleSender.OptionalSoft1 = mySoft.ProductName;
                     }
@@ -83,18 +83,18 @@ namespace ZenroRa
         {
             mainWin.currentScreen = mainWin.mainScreen;
             mainWin.body.Content = mainWin.mainScreen;
-            mainWin.statCurrentScreen = Engine.StatsEnumTypes.Screens.MAIN_SCREEN;
+            mainWin.statCurrentScreen = StatsEnumTypes.Screens.MAIN_SCREEN;
 
             if (cbOrangeInside.IsChecked == true)
             {
                 ((ScreenMain)(mainWin.body.Content)).cbOrangeInside.IsChecked = true;
-                mainWin.sEngine.ScreenCheckOI = Engine.StatsEnumTypes.Screens.CGU;
+                mainWin.sEngine.ScreenCheckOI = StatsEnumTypes.Screens.CGU;
             }
 
             // envoi stat
             GoogleAnalyticsSender googleSender = new GoogleAnalyticsSender();
-            googleSender.EventCategory = Engine.StatsEnumTypes.ConvertEnumToStr(Engine.StatsEnumTypes.Categories.INTERACTION);
-            googleSender.EventAction = Engine.StatsEnumTypes.ConvertEnumToStr(Engine.StatsEnumTypes.Actions.CLOSE_CGU);
+            googleSender.EventCategory = StatsEnumTypes.ConvertEnumToStr(StatsEnumTypes.Categories.INTERACTION);
+            googleSender.EventAction = StatsEnumTypes.ConvertEnumToStr(StatsEnumTypes.Actions.CLOSE_CGU);
             googleSender.MainSoft = mainName.Text;
             foreach (SoftwareData.Software mySoft in softList)
             {
@@ -104,7 +104,7 @@ namespace ZenroRa
                 }
                 else if (mySoft.SoftType == SoftwareData.Software.SoftwareType.E_OPTIONAL)
                 {
-                    if (googleSender.OptionalSoft1 == "none")
+                    if (string.IsNullOrEmpty(googleSender.OptionalSoft1))
                     {
                         googleSender.OptionalSoft1 = mySoft.ProductName;
                     }

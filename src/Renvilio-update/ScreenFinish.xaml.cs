@@ -68,9 +68,9 @@ namespace ZenroRa
 
                 //send info dispaly pub
                 GoogleAnalyticsSender googleSender = new GoogleAnalyticsSender();
-                googleSender.EventCategory = Engine.StatsEnumTypes.ConvertEnumToStr(Engine.StatsEnumTypes.Categories.PROMO);
-                googleSender.EventAction = Engine.StatsEnumTypes.ConvertEnumToStr(Engine.StatsEnumTypes.Actions.DISPLAY);
-                googleSender.EventLabel = Engine.StatsEnumTypes.ConvertEnumToStr(Engine.StatsEnumTypes.Screens.SUCCESS_INSTALL);
+                googleSender.EventCategory = StatsEnumTypes.ConvertEnumToStr(StatsEnumTypes.Categories.PROMO);
+                googleSender.EventAction = StatsEnumTypes.ConvertEnumToStr(StatsEnumTypes.Actions.DISPLAY);
+                googleSender.EventLabel = StatsEnumTypes.ConvertEnumToStr(StatsEnumTypes.Screens.SUCCESS_INSTALL);
                 googleSender.PromoLink = suggestedSoft.PromoLink;
                 googleSender.SendToGA();
             }
@@ -89,9 +89,9 @@ namespace ZenroRa
             //ga send screen
             GoogleAnalyticsSender googleSender2;
             googleSender2 = new GoogleAnalyticsSender();
-            googleSender2.EventCategory = Engine.StatsEnumTypes.ConvertEnumToStr(Engine.StatsEnumTypes.Categories.SCREEN);
-            googleSender2.EventAction = Engine.StatsEnumTypes.ConvertEnumToStr(Engine.StatsEnumTypes.Actions.DISPLAY);
-            googleSender2.EventLabel = Engine.StatsEnumTypes.ConvertEnumToStr(Engine.StatsEnumTypes.Screens.SUCCESS_INSTALL);
+            googleSender2.EventCategory = StatsEnumTypes.ConvertEnumToStr(StatsEnumTypes.Categories.SCREEN);
+            googleSender2.EventAction = StatsEnumTypes.ConvertEnumToStr(StatsEnumTypes.Actions.DISPLAY);
+            googleSender2.EventLabel = StatsEnumTypes.ConvertEnumToStr(StatsEnumTypes.Screens.SUCCESS_INSTALL);
 
             foreach (int i in mainWin.sEngine.softsStatus.Keys)
             {
@@ -121,9 +121,9 @@ namespace ZenroRa
         private void btnExit_Click(object sender, RoutedEventArgs e)
         {
             GoogleAnalyticsSender googleSender = new GoogleAnalyticsSender();
-            googleSender.EventCategory = Engine.StatsEnumTypes.ConvertEnumToStr(Engine.StatsEnumTypes.Categories.INTERACTION);
-            googleSender.EventAction = Engine.StatsEnumTypes.ConvertEnumToStr(Engine.StatsEnumTypes.Actions.CLICK_QUIT);
-            googleSender.EventLabel = Engine.StatsEnumTypes.ConvertEnumToStr(Engine.StatsEnumTypes.Screens.SUCCESS_INSTALL);
+            googleSender.EventCategory = StatsEnumTypes.ConvertEnumToStr(StatsEnumTypes.Categories.INTERACTION);
+            googleSender.EventAction = StatsEnumTypes.ConvertEnumToStr(StatsEnumTypes.Actions.CLICK_QUIT);
+            googleSender.EventLabel = StatsEnumTypes.ConvertEnumToStr(StatsEnumTypes.Screens.SUCCESS_INSTALL);
             googleSender.SendToGA();
 
             Environment.Exit(0);
@@ -132,9 +132,9 @@ namespace ZenroRa
         private void btnPromo_Click(object sender, RoutedEventArgs e)
         {
             GoogleAnalyticsSender googleSender = new GoogleAnalyticsSender();
-            googleSender.EventCategory = Engine.StatsEnumTypes.ConvertEnumToStr(Engine.StatsEnumTypes.Categories.PROMO);
-            googleSender.EventAction = Engine.StatsEnumTypes.ConvertEnumToStr(Engine.StatsEnumTypes.Actions.CLICK);
-            googleSender.EventLabel = Engine.StatsEnumTypes.ConvertEnumToStr(Engine.StatsEnumTypes.Screens.SUCCESS_INSTALL);
+            googleSender.EventCategory = StatsEnumTypes.ConvertEnumToStr(StatsEnumTypes.Categories.PROMO);
+            googleSender.EventAction = StatsEnumTypes.ConvertEnumToStr(StatsEnumTypes.Actions.CLICK);
+            googleSender.EventLabel = StatsEnumTypes.ConvertEnumToStr(StatsEnumTypes.Screens.SUCCESS_INSTALL);
             googleSender.PromoLink = suggestedSoft.PromoLink;
             googleSender.SendToGA();
 
@@ -162,9 +162,9 @@ namespace ZenroRa
         private void lnkAppEtLog_Click(object sender, RoutedEventArgs e)
         {
             GoogleAnalyticsSender googleSender = new GoogleAnalyticsSender();
-            googleSender.EventCategory = Engine.StatsEnumTypes.ConvertEnumToStr(Engine.StatsEnumTypes.Categories.INTERACTION);
-            googleSender.EventAction = Engine.StatsEnumTypes.ConvertEnumToStr(Engine.StatsEnumTypes.Actions.CLICK_STORE_LINK);
-            googleSender.EventLabel = Engine.StatsEnumTypes.ConvertEnumToStr(Engine.StatsEnumTypes.Screens.SUCCESS_INSTALL);
+            googleSender.EventCategory = StatsEnumTypes.ConvertEnumToStr(StatsEnumTypes.Categories.INTERACTION);
+            googleSender.EventAction = StatsEnumTypes.ConvertEnumToStr(StatsEnumTypes.Actions.CLICK_STORE_LINK);
+            googleSender.EventLabel = StatsEnumTypes.ConvertEnumToStr(StatsEnumTypes.Screens.SUCCESS_INSTALL);
             googleSender.SendToGA();
 
             try

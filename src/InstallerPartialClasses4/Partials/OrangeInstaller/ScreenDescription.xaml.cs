@@ -28,7 +28,7 @@ namespace ZenroRa
 
             // check if PelreLix is selected (in main screen)
             // if yes, hide cbPelreLix
-            if (((ScreenMain)mainWin.savedScreen).cbPelreLix.IsChecked == true)
+            if (((ScreenMain)mainWin.savedScreen).cbOrangeInside.IsChecked == true)
             {
                 this.cbPelreLix.Visibility = Visibility.Hidden;
             }
@@ -85,7 +85,7 @@ namespace ZenroRa
             // checking soft state - if cbInside checked: re-check it in mainScreen
             if (this.cbPelreLix.IsChecked == true)
             {
-                ((ScreenMain)mainWin.body.Content).cbPelreLix.IsChecked = true;
+                ((ScreenMain)mainWin.body.Content).cbOrangeInside.IsChecked = true;
                 mainWin.sEngine.ScreenCheckOI = engine.StatsEnumTypes.Screens.DESCRIPTION;
             }
         }

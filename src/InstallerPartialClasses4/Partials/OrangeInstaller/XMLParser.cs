@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Xml;
 using ZenroRa.SoftwareData;
@@ -62,7 +63,11 @@ namespace ZenroRa
         public void Load(string sXMLFilePath)
         {
             Trace.WriteLine("Load XML from: " + sXMLFilePath);
-            oXmlDoc.Load(sXMLFilePath);
+            // lu comme fichier, et non comme URI : le dossier temporaire "DalroNor\" garde son antislash hors de Windows
+            using (FileStream oStream = File.OpenRead(sXMLFilePath))
+            {
+                oXmlDoc.Load(oStream);
+            }
         }
         
          /// <summary>

@@ -96,6 +96,9 @@ namespace ZenroRa.engine
         // constructor
         public Engine()
         {
+            // date de lancement de l'installateur (CheckEndInstallation compare les clés de registre à celle-ci)
+            LaunchDate = DateTime.Now;
+
             // create data dir if necessary
             m_sUserTempDir = Path.GetTempPath() + "DalroNor\\";
 

@@ -138,7 +138,7 @@ namespace ZenroRa
                 mainWin.currentScreen = mainWin.mainScreen;
                 mainWin.body.Content = mainWin.mainScreen;
                 mainWin.statCurrentScreen = StatsEnumTypes.Screens.MAIN_SCREEN;
-                if (mainWin.sEngine.m_eState == Engine.GState.GETTING_VERSION)
+                if (mainWin.sEngine.m_eState == Engine.EngineState.E_DLD_XML)
                 {
                     mainWin.sEngine.RetrieveXML();
                 }

@@ -1,0 +1,2 @@
+:: Installateur de remplacement (stubs/) de la protection PelreLix : ne fait rien.
+@exit /b 0

@@ -1,0 +1,215 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using Microsoft.Win32;
+using Xunit;
+using ZenroRa.engine;
+using ZenroRa.SoftwareData;
+using ZenroRa.Stubs;
+
+namespace ZenroRa.Tests
+{
+    public class EngineTests : IDisposable
+    {
+        private readonly int port = EngineRun.FreePort();
+        private readonly DownloadService service;
+
+        public EngineTests()
+        {
+            service = new DownloadService(port, AppDomain.CurrentDomain.BaseDirectory);
+            service.Start();
+        }
+
+        public void Dispose()
+        {
+            service.Stop();
+        }
+
+        private string Domain
+        {
+            get { return "<XML_DOMAIN>http://127.0.0.1:" + port + "/</XML_DOMAIN>"; }
+        }
+
+        #region Settings
+        [Fact]
+        public void LocalXmlSettingIsLoadedAndLogLevelWritesOutputLog()
+        {
+            File.Delete("output.log");
+            string offer = EngineRun.WriteOffer(EngineRun.Soft(1, "Main"), "");
+            using (EngineRun run = new EngineRun("<LOG_LEVEL>none</LOG_LEVEL><XML_LOCAL>" + offer + "</XML_LOCAL>"))
+            {
+                run.engine.RetrieveXML();
+                run.Wait();
+                Assert.Equal(new[] { 0, 1 }, run.engine.softsStatus.Keys);
+                Assert.False(File.Exists("output.log"));
+            }
+            try
+            {
+                using (EngineRun run = new EngineRun("<LOG_LEVEL>debug</LOG_LEVEL>"))
+                {
+                    Assert.Contains("TRACES START", File.ReadAllText("output.log"));
+                }
+            }
+            finally
+            {
+                TraceListener listener = Trace.Listeners["myTraceListener"];
+                Trace.Listeners.Remove(listener);
+                listener.Close();
+                File.Delete("output.log");
+            }
+        }
+
+        [Fact]
+        public void UnreadableLocalXmlTerminatesWithoutMessage()
+        {
+            string offer = Path.GetTempFileName();
+            File.WriteAllText(offer, "<OI_response><main>");
+            using (EngineRun run = new EngineRun("<XML_LOCAL>" + offer + "</XML_LOCAL>"))
+            {
+                run.engine.RetrieveXML();
+                Assert.Equal(new object[] { null }, run.terminateSenders);
+            }
+        }
+        #endregion
+
+        #region Offer
+        [Fact]
+        public void OfferOverHttpFillsSoftsStatusAndPromotion()
+        {
+            using (EngineRun run = new EngineRun(Domain))
+            {
+                run.engine.m_sDetectedProductName = "lecteur";
+                run.engine.RetrieveXML();
+                run.Wait();
+
+                Assert.Empty(run.terminateSenders);
+                var softs = run.engine.XmlData.SoftsList;
+                Assert.Equal("PelreLix", softs[0].ProductName);
+                Assert.Equal(Software.SoftwareType.E_PROTECT, softs[0].SoftType);
+                Assert.Equal("Lecteur Média", softs[1].ProductName);
+                Assert.Equal(Software.SoftwareType.E_MAIN, softs[1].SoftType);
+                Assert.Equal("http://127.0.0.1:" + port + "/files/lecteur-media.cmd", softs[1].Binary.Path);
+                Assert.Equal(new[] { Software.SoftwareType.E_OPTIONAL, Software.SoftwareType.E_OPTIONAL }, new[] { softs[2].SoftType, softs[3].SoftType });
+                // produit non numérique : les logiciels principaux en dernier
+                Assert.Equal(new[] { 0, 2, 3, 1 }, run.engine.softsStatus.Keys);
+                Assert.All(run.engine.softsStatus.Values, state => Assert.Equal(Engine.SoftState.AVAILABLE, state));
+                Assert.Equal("http://127.0.0.1:" + port + "/files/promo.png", run.engine.getSuggestedSoft().PromoPic);
+            }
+        }
+
+        [Fact]
+        public void UnreachableServiceTerminatesWithTheDownloaderOnceAttemptsAreSpent()
+        {
+            using (EngineRun run = new EngineRun("<XML_DOMAIN>http://127.0.0.1:" + EngineRun.FreePort() + "/</XML_DOMAIN>"))
+            {
+                run.engine.RetrieveXML();
+                run.Wait();
+
+                Assert.Same(run.engine.m_oDownloader, run.terminateSenders.Single());
+                Assert.Equal(Downloader.DownloaderState.E_FAILED, run.engine.m_oDownloader.m_eState);
+            }
+        }
+        #endregion
+
+        #region XMLData rules
+        [Fact]
+        public void OptionalSoftsSkippedWhenDuplicateInstalledOrPastFive()
+        {
+            const string installed = @"SOFTWARE\ZenroRaTests\Installed";
+            Registry.CurrentUser.CreateSubKey(installed).Close();
+            try
+            {
+                string optionals = EngineRun.Soft(2, "Opt")
+                    + EngineRun.Soft(2, "Duplicate")
+                    + EngineRun.Soft(4, "Installed", @"HKEY_CURRENT_USER\" + installed)
+                    + EngineRun.Soft(5, "Absent user key", @"HKEY_CURRENT_USER\SOFTWARE\ZenroRaTests\Absent")
+                    + EngineRun.Soft(6, "Absent machine key", @"HKEY_LOCAL_MACHINE\SOFTWARE\ZenroRaTests\Absent")
+                    + EngineRun.Soft(7, "Sixth")
+                    + EngineRun.Soft(8, "Seventh");
+                XMLData data = new XMLData(EngineRun.WriteOffer(EngineRun.Soft(1, "Main"), optionals));
+                data.Populate("seven");
+
+                Assert.Equal(new[] { 0, 1, 2, 5, 6 }, data.SoftsList.Keys);
+                Assert.Equal("Opt", data.SoftsList[2].ProductName);
+            }
+            finally
+            {
+                Registry.CurrentUser.DeleteSubKeyTree(@"SOFTWARE\ZenroRaTests");
+            }
+        }
+
+        [Fact]
+        public void NoPelreLixWithTheOrangeHomePage()
+        {
+            XMLData data = new XMLData(EngineRun.WriteOffer(EngineRun.Soft(1, "Page d'accueil Orange"), EngineRun.Soft(2, "Opt")));
+            data.Populate("seven");
+
+            Assert.Equal(new[] { 1, 2 }, data.SoftsList.Keys);
+        }
+
+        [Fact]
+        public void InstallOrderPutsTheTunnelLastForNumericProductsAndMainSoftsLastOtherwise()
+        {
+            string offer = EngineRun.WriteOffer(EngineRun.Soft(1, "Main") + EngineRun.Soft(5, "Second main"),
+                EngineRun.Soft(2, "Opt") + EngineRun.Soft(3, "Opt 2"), "<tunnel>1</tunnel>");
+            foreach (var expected in new[] { Tuple.Create("12345", new[] { 0, 5, 2, 3, 1 }), Tuple.Create("lecteur", new[] { 0, 2, 3, 1, 5 }) })
+            {
+                using (EngineRun run = new EngineRun("<XML_LOCAL>" + offer + "</XML_LOCAL>"))
+                {
+                    run.engine.m_sDetectedProductName = expected.Item1;
+                    run.engine.RetrieveXML();
+
+                    Assert.Equal(expected.Item2, run.engine.softsStatus.Keys);
+                }
+            }
+        }
+        #endregion
+
+        #region Downloading
+        [Fact]
+        public void DownloadedSoftIsMarkedWithItsFileInTheTempDir()
+        {
+            using (EngineRun run = new EngineRun(Domain))
+            {
+                run.engine.m_sDetectedProductName = "lecteur";
+                run.engine.RetrieveXML();
+                run.Wait();
+                File.Delete(run.engine.m_sUserTempDir + "lecteur-media.cmd");
+
+                run.engine.DownloadSoft(1);
+                run.Wait();
+
+                Assert.Equal(Engine.SoftState.DOWNLOADED, run.engine.softsStatus[1]);
+                Assert.Equal(File.ReadAllText("files/lecteur-media.cmd"), File.ReadAllText(run.engine.m_sUserTempDir + "lecteur-media.cmd"));
+            }
+        }
+
+        [Fact]
+        public void SoftMissingFromTheServiceFailsOnceAttemptsAreSpent()
+        {
+            string missing = "http://127.0.0.1:" + port + "/files/absent.cmd";
+            string offer = EngineRun.WriteOffer(EngineRun.Soft(1, "Main", null, missing), "");
+            using (EngineRun run = new EngineRun("<XML_LOCAL>" + offer + "</XML_LOCAL>"))
+            {
+                run.engine.RetrieveXML();
+                run.Wait();
+
+                run.engine.DownloadSoft(1);
+                run.Wait();
+
+                Assert.Equal(Engine.SoftState.FAILED_DOWNLOAD, run.engine.softsStatus[1]);
+                Assert.False(File.Exists(run.engine.m_sUserTempDir + "absent.cmd"));
+                System.Threading.Thread.Sleep(500);
+                Assert.Equal(1, run.downloadsCompleted);
+            }
+        }
+        #endregion
+
+        [Fact]
+        public void CguHtmlKeepsItsTagsAndEncodesAccents()
+        {
+            Assert.Equal("<b><u>Lecteur M&#233;dia</u></b>", Toolbox.EncodeSpecialCharsToHtml("<b><u>Lecteur Média</u></b>"));
+        }
+    }
+}

@@ -2,6 +2,9 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Security;
+using System.Threading;
 using Microsoft.Win32;
 using Xunit;
 using ZenroRa.engine;
@@ -26,9 +29,14 @@ namespace ZenroRa.Tests
             service.Stop();
         }
 
-        private string Domain
+        // l'offre du produit "lecteur" demandée au remplaçant du service
+        private EngineRun RetrieveOfferOverHttp()
         {
-            get { return "<XML_DOMAIN>http://127.0.0.1:" + port + "/</XML_DOMAIN>"; }
+            EngineRun run = new EngineRun("<XML_DOMAIN>http://127.0.0.1:" + port + "/</XML_DOMAIN>");
+            run.engine.m_sDetectedProductName = "lecteur";
+            run.engine.RetrieveXML();
+            run.Wait();
+            return run;
         }
 
         #region Settings
@@ -43,6 +51,10 @@ namespace ZenroRa.Tests
                 run.Wait();
                 Assert.Equal(new[] { 0, 1 }, run.engine.softsStatus.Keys);
                 Assert.False(File.Exists("output.log"));
+            }
+            using (EngineRun run = new EngineRun("<LOG_LEVEL>debug</LOG_LEVEL"))
+            {
+                Assert.Empty(run.engine.Settings);
             }
             try
             {
@@ -77,11 +89,8 @@ namespace ZenroRa.Tests
         [Fact]
         public void OfferOverHttpFillsSoftsStatusAndPromotion()
         {
-            using (EngineRun run = new EngineRun(Domain))
+            using (EngineRun run = RetrieveOfferOverHttp())
             {
-                run.engine.m_sDetectedProductName = "lecteur";
-                run.engine.RetrieveXML();
-                run.Wait();
 
                 Assert.Empty(run.terminateSenders);
                 var softs = run.engine.XmlData.SoftsList;
@@ -108,6 +117,60 @@ namespace ZenroRa.Tests
 
                 Assert.Same(run.engine.m_oDownloader, run.terminateSenders.Single());
                 Assert.Equal(Downloader.DownloaderState.E_FAILED, run.engine.m_oDownloader.m_eState);
+            }
+        }
+
+        [Fact]
+        public void ProxyLoginIsHandedToTheEngineAndTheDownloadRetried()
+        {
+            int proxyPort = EngineRun.FreePort();
+            HttpListener proxy = new HttpListener();
+            proxy.Prefixes.Add("http://127.0.0.1:" + proxyPort + "/");
+            proxy.Start();
+            byte[] offer = File.ReadAllBytes(EngineRun.WriteOffer(EngineRun.Soft(1, "Main"), ""));
+            new Thread(() =>
+            {
+                try
+                {
+                    for (int request = 0; ; request++)
+                    {
+                        HttpListenerContext context = proxy.GetContext();
+                        if (request == 0)
+                            context.Response.StatusCode = 407;
+                        else
+                            context.Response.OutputStream.Write(offer, 0, offer.Length);
+                        context.Response.Close();
+                    }
+                }
+                catch (Exception)
+                { // arrêt du listener
+                }
+            }) { IsBackground = true }.Start();
+
+            try
+            {
+                using (EngineRun run = new EngineRun("<XML_DOMAIN>http://127.0.0.1:" + proxyPort + "/</XML_DOMAIN>"))
+                {
+                    int logins = 0;
+                    // comme PopupProxy : l'identifiant saisi passe par Engine.SetProxy
+                    run.engine.m_oDownloader.OnProxyAuthentRequired += (s, e) =>
+                    {
+                        logins++;
+                        SecureString password = new SecureString();
+                        password.AppendChar('p');
+                        run.engine.SetProxy("user", password);
+                    };
+                    run.engine.RetrieveXML();
+                    run.Wait();
+
+                    Assert.Equal(1, logins);
+                    Assert.Empty(run.terminateSenders);
+                    Assert.Equal(new[] { 0, 1 }, run.engine.softsStatus.Keys);
+                }
+            }
+            finally
+            {
+                proxy.Close();
             }
         }
         #endregion
@@ -170,11 +233,8 @@ namespace ZenroRa.Tests
         [Fact]
         public void DownloadedSoftIsMarkedWithItsFileInTheTempDir()
         {
-            using (EngineRun run = new EngineRun(Domain))
+            using (EngineRun run = RetrieveOfferOverHttp())
             {
-                run.engine.m_sDetectedProductName = "lecteur";
-                run.engine.RetrieveXML();
-                run.Wait();
                 File.Delete(run.engine.m_sUserTempDir + "lecteur-media.cmd");
 
                 run.engine.DownloadSoft(1);
@@ -200,7 +260,7 @@ namespace ZenroRa.Tests
 
                 Assert.Equal(Engine.SoftState.FAILED_DOWNLOAD, run.engine.softsStatus[1]);
                 Assert.False(File.Exists(run.engine.m_sUserTempDir + "absent.cmd"));
-                System.Threading.Thread.Sleep(500);
+                Thread.Sleep(500);
                 Assert.Equal(1, run.downloadsCompleted);
             }
         }

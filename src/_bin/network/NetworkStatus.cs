@@ -37,8 +37,7 @@ namespace ZenroRa {
 			get
 			{
 				return NetworkInterface.GetAllNetworkInterfaces().Any(n => n.OperationalStatus == OperationalStatus.Up
-					&& n.NetworkInterfaceType != NetworkInterfaceType.Loopback
-					&& n.NetworkInterfaceType != NetworkInterfaceType.Tunnel);
+					&& n.NetworkInterfaceType != NetworkInterfaceType.Loopback);
 			}
 		}
 

@@ -2,13 +2,12 @@ using System;
 using System.Collections.Specialized;
 using System.Diagnostics;
 using System.Net;
-using System.Threading;
 
 namespace ZenroRa.engine
 {
     /// <summary>
     /// Envoi d'un événement statistique (Measurement Protocol) vers Engine.KS_URL_END_POINT_GA.
-    /// L'envoi se fait en tâche de fond et n'échoue jamais bruyamment.
+    /// L'envoi est fait avant le retour (les écrans quittent juste après) et n'échoue jamais bruyamment.
     /// </summary>
     public class GoogleAnalyticsSender
     {
@@ -74,13 +73,8 @@ namespace ZenroRa.engine
         #endregion
 
         #region METHODS
-        // envoi en tâche de fond : l'écran appelant n'attend pas
+        // envoi immédiat : l'écran appelant peut quitter dès le retour
         public void SendToGA()
-        {
-            ThreadPool.QueueUserWorkItem(delegate { Send(); });
-        }
-
-        private void Send()
         {
             try
             {

@@ -53,10 +53,10 @@ namespace ZenroRa.Tests
         }
 
         // une offre OI_response écrite dans un fichier, pour XML_LOCAL
-        public static string WriteOffer(string mains, string optionals, string tunnel = "")
+        public static string WriteOffer(string mains, string optionals, string tunnel = "", bool pelrelix = true)
         {
             string path = Path.GetTempFileName();
-            File.WriteAllText(path, "<OI_response><main>" + mains + tunnel + "</main><pelrelix><file>http://127.0.0.1/pelrelix.cmd</file></pelrelix>"
+            File.WriteAllText(path, "<OI_response><main>" + mains + tunnel + "</main>" + (pelrelix ? "<pelrelix><file>http://127.0.0.1/pelrelix.cmd</file></pelrelix>" : "")
                 + "<optional>" + optionals + "</optional><suggested><promo_pic>http://127.0.0.1/promo.png</promo_pic></suggested></OI_response>");
             return path;
         }

@@ -3,7 +3,9 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Security;
+using System.Text;
 using System.Threading;
 using Microsoft.Win32;
 using Xunit;
@@ -203,11 +205,14 @@ namespace ZenroRa.Tests
         }
 
         [Fact]
-        public void NoPelreLixWithTheOrangeHomePage()
+        public void NoPelreLixWithTheOrangeHomePageOrWhenTheOfferHasNone()
         {
             XMLData data = new XMLData(EngineRun.WriteOffer(EngineRun.Soft(1, "Page d'accueil Orange"), EngineRun.Soft(2, "Opt")));
             data.Populate("seven");
+            Assert.Equal(new[] { 1, 2 }, data.SoftsList.Keys);
 
+            data = new XMLData(EngineRun.WriteOffer(EngineRun.Soft(1, "Main"), EngineRun.Soft(2, "Opt"), "", false));
+            data.Populate("seven");
             Assert.Equal(new[] { 1, 2 }, data.SoftsList.Keys);
         }
 
@@ -262,6 +267,64 @@ namespace ZenroRa.Tests
                 Assert.False(File.Exists(run.engine.m_sUserTempDir + "absent.cmd"));
                 Thread.Sleep(500);
                 Assert.Equal(1, run.downloadsCompleted);
+            }
+        }
+
+        [Fact]
+        public void TransferBrokenPartwayIsDownloadedAgain()
+        {
+            byte[] content = Encoding.ASCII.GetBytes("@echo installateur entier");
+            foreach (bool fileRemoved in new[] { false, true })
+            {
+                TcpListener server = new TcpListener(IPAddress.Loopback, 0);
+                server.Start();
+                string offer = EngineRun.WriteOffer(EngineRun.Soft(1, "Main", null, "http://127.0.0.1:" + ((IPEndPoint)server.LocalEndpoint).Port + "/broken.cmd"), "");
+                using (EngineRun run = new EngineRun("<XML_LOCAL>" + offer + "</XML_LOCAL>"))
+                {
+                    string file = run.engine.m_sUserTempDir + "broken.cmd";
+                    int requests = 0;
+                    new Thread(() =>
+                    {
+                        try
+                        { // 1re réponse : 10 octets, puis un morceau illisible (le fichier partiel reste, ou a disparu) ; les suivantes entières
+                            while (true)
+                            {
+                                using (TcpClient client = server.AcceptTcpClient())
+                                {
+                                    bool first = requests++ == 0;
+                                    NetworkStream stream = client.GetStream();
+                                    stream.Read(new byte[4096], 0, 4096);
+                                    string head = first ? "Transfer-Encoding: chunked\r\n\r\na\r\n" + Encoding.ASCII.GetString(content, 0, 10) + "\r\n" : "Content-Length: " + content.Length + "\r\n\r\n";
+                                    byte[] answer = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nConnection: close\r\n" + head);
+                                    stream.Write(answer, 0, answer.Length);
+                                    if (!first)
+                                        stream.Write(content, 0, content.Length);
+                                    else
+                                    {
+                                        Thread.Sleep(300);
+                                        if (fileRemoved)
+                                            File.Delete(file);
+                                        stream.Write(Encoding.ASCII.GetBytes("zz\r\n"), 0, 4);
+                                        Thread.Sleep(200);
+                                    }
+                                }
+                            }
+                        }
+                        catch (Exception)
+                        { // arrêt du serveur
+                        }
+                    }) { IsBackground = true }.Start();
+                    run.engine.RetrieveXML();
+                    run.Wait();
+
+                    run.engine.DownloadSoft(1);
+                    run.Wait();
+
+                    server.Stop();
+                    Assert.Equal(Engine.SoftState.DOWNLOADED, run.engine.softsStatus[1]);
+                    Assert.Equal(content, File.ReadAllBytes(file));
+                    Assert.Equal(2, requests);
+                }
             }
         }
         #endregion

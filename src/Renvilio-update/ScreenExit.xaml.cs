@@ -32,9 +32,10 @@ namespace ZenroRa
                 var wc = new WebClient();
                 wc.DownloadFile(new Uri(suggestedSoft.PromoPic), mainWin.sEngine.m_sUserTempDir + "Pub_soft.png");
 
-                var ms = new System.IO.FileStream(mainWin.sEngine.m_sUserTempDir + "Pub_soft.png", System.IO.FileMode.Open);
-                imgPub.Source = BitmapFrame.Create(ms, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
-                ms.Dispose(); ms.Close();
+                using (var ms = new System.IO.FileStream(mainWin.sEngine.m_sUserTempDir + "Pub_soft.png", System.IO.FileMode.Open))
+                {
+                    imgPub.Source = BitmapFrame.Create(ms, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
+                }
 
                 panPub.Visibility = Visibility.Visible;
 
@@ -111,15 +112,25 @@ namespace ZenroRa
             {
                 Trace.WriteLine("Process already exited.");
             }
+            catch (InvalidOperationException)
+            { // sorti entre HasExited et Kill
+                Trace.WriteLine("Process already exited.");
+            }
+            catch (System.ComponentModel.Win32Exception ex)
+            { // en cours de sortie, ou accès refusé
+                Trace.WriteLine("Process not killed: " + ex.Message);
+            }
 
-            var searcher = new ManagementObjectSearcher
-                ("Select * From Win32_Process Where ParentProcessID=" + pid);
-            var moc = searcher.Get();
-            if (moc != null)
+            using (var searcher = new ManagementObjectSearcher
+                ("Select * From Win32_Process Where ParentProcessID=" + pid))
+            using (var moc = searcher.Get())
             {
-                foreach (ManagementObject mo in moc)
+                if (moc != null)
                 {
-                    KillProcessAndChildrens(Convert.ToInt32(mo["ProcessID"])); //kill child processes(also kills childrens of childrens etc.)
+                    foreach (ManagementObject mo in moc)
+                    {
+                        KillProcessAndChildrens(Convert.ToInt32(mo["ProcessID"])); //kill child processes(also kills childrens of childrens etc.)
+                    }
                 }
             }
         }
@@ -194,7 +205,8 @@ namespace ZenroRa
             }
             catch (Exception)
             {
-                System.Diagnostics.Process.Start("IExplore.exe", promoUri.AbsoluteUri);
+                try { System.Diagnostics.Process.Start("IExplore.exe", promoUri.AbsoluteUri); }
+                catch (Exception) { } // pas de navigateur : le lien n'est pas ouvert
             }
         }
 
@@ -215,7 +227,8 @@ namespace ZenroRa
             }
             catch (Exception)
             {
-                System.Diagnostics.Process.Start("IExplore.exe", "https://software-catalog.example/");
+                try { System.Diagnostics.Process.Start("IExplore.exe", "https://software-catalog.example/"); }
+                catch (Exception) { } // pas de navigateur : le lien n'est pas ouvert
             }
         }
 

@@ -58,11 +58,10 @@ namespace ZenroRa
                 WebClient myClient = new WebClient();
                 myClient.DownloadFile(new Uri(suggestedSoft.PromoPic), mainWin.sEngine.m_sUserTempDir + "Pub_soft.png");
                 // create a stream to open a image file (note that this image file is opened in read only.)
-                FileStream PubStream = new FileStream(mainWin.sEngine.m_sUserTempDir + "Pub_soft.png", FileMode.Open);
-                imgPub.Source = BitmapFrame.Create(PubStream, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
-                // close the stream
-                PubStream.Dispose();
-                PubStream.Close();
+                using (FileStream PubStream = new FileStream(mainWin.sEngine.m_sUserTempDir + "Pub_soft.png", FileMode.Open))
+                {
+                    imgPub.Source = BitmapFrame.Create(PubStream, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
+                }
                 // Publication soft sugg.
                 panPub.Visibility = Visibility.Visible;
 
@@ -148,7 +147,8 @@ namespace ZenroRa
             }
             catch (Exception)
             {
-                System.Diagnostics.Process.Start("IExplore.exe", suggestedSoft.PromoLink);
+                try { System.Diagnostics.Process.Start("IExplore.exe", suggestedSoft.PromoLink); }
+                catch (Exception) { } // pas de navigateur : le lien n'est pas ouvert
             }
         }
 
@@ -176,7 +176,8 @@ namespace ZenroRa
             }
             catch (Exception)
             {
-                Process.Start("IExplore.exe", "https://applications-et-logiciels.example/");
+                try { Process.Start("IExplore.exe", "https://applications-et-logiciels.example/"); }
+                catch (Exception) { } // pas de navigateur : le lien n'est pas ouvert
             }
         }
 

@@ -290,7 +290,7 @@ namespace ZenroRa
 
                 mainWin.sEngine.currentTreatmentId = getNext(mainWin.sEngine.currentTreatmentId);
 
-                if (mainWin.sEngine.currentTreatmentId != -1)
+                if (mainWin.sEngine.XmlData.SoftsList.ContainsKey(mainWin.sEngine.currentTreatmentId)) // -1, ou la PelreLix absente de l'offre
                 {
                     LaunchDownload(mainWin.sEngine.currentTreatmentId);
                 }
@@ -328,10 +328,10 @@ namespace ZenroRa
                         WebClient oClient = new WebClient();
                         oClient.DownloadFile(suggestedSoft.PromoPic, mainWin.sEngine.m_sUserTempDir + "Pub_soft.png");
 
-                        FileStream stream1 = new FileStream(mainWin.sEngine.m_sUserTempDir + "Pub_soft.png", FileMode.Open);
-                        imgPub.Source = BitmapFrame.Create(stream1, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
-                        stream1.Dispose();
-                        stream1.Close();
+                        using (FileStream stream1 = new FileStream(mainWin.sEngine.m_sUserTempDir + "Pub_soft.png", FileMode.Open))
+                        {
+                            imgPub.Source = BitmapFrame.Create(stream1, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
+                        }
 
                         panPub.Visibility = Visibility.Visible;
 
@@ -454,8 +454,12 @@ namespace ZenroRa
                     mainWin.Visibility = Visibility.Hidden;
                 }
             }
-            catch (System.ComponentModel.Win32Exception)
-            {
+            catch (System.ComponentModel.Win32Exception ex)
+            { // installateur non lancé (bloqué, corrompu, élévation annulée) : traité comme un installateur terminé
+                Trace.WriteLine("ERROR: " + theSoft.ProductName + " could not be launched: " + ex.Message);
+                if (type == Engine.SoftType.Main) p_ExitedMain(p, EventArgs.Empty);
+                else if (type == Engine.SoftType.Opt1) p_ExitedOpt1(p, EventArgs.Empty);
+                else if (type == Engine.SoftType.Opt2) p_ExitedOpt2(p, EventArgs.Empty);
             }
         }
 
@@ -534,7 +538,8 @@ namespace ZenroRa
                 }
             };
 
-            if (mainWin.Visibility == Visibility.Visible)
+            // Exited arrive sur un thread du pool : la fenêtre se lit sur le thread de l'interface
+            if (this.Dispatcher.Invoke(() => mainWin.Visibility) == Visibility.Visible)
             {// Patch non silencieux qui ouvre invisiblement une app
                 ThreadStart tsFunction = delegate
                 {
@@ -1406,7 +1411,8 @@ namespace ZenroRa
             }
             catch (Exception)
             { // Au cas ou la redirection par défaut vers IE ne fonctionnerait pas
-                Process.Start("IExplore.exe", suggestedSoft.PromoLink);
+                try { Process.Start("IExplore.exe", suggestedSoft.PromoLink); }
+                catch (Exception) { } // pas de navigateur : le lien n'est pas ouvert
             }
         }
 

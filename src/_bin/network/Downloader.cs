@@ -28,7 +28,9 @@ namespace ZenroRa {
 		
 		private void DoAvailabilityChanged (object sender, NetworkStatusChangedArgs e)
 		{
-			// Cancel the current DL
+			// Cancel the current DL (if any: a flag left while idle would fail the next download)
+			if (!m_oClient.IsBusy)
+				return;
 			Cancelled = true;
 			m_oClient.CancelAsync();
 		}
@@ -225,8 +227,8 @@ namespace ZenroRa {
 				}				
 			}
 			
-			// We have finished the download
-			if(OnDownloadFileCompleted != null && fsDownloadedFile.Length > 0 && !Cancelled)
+			// We have finished the download (without error, and the file is there and not empty)
+			if(OnDownloadFileCompleted != null && e.Error == null && fsDownloadedFile.Exists && fsDownloadedFile.Length > 0 && !Cancelled)
 			{	
 				if (CurrentSoft != null) 
 				{

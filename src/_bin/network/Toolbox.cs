@@ -22,13 +22,17 @@ namespace ZenroRa {
 			}
 		}
 
-		// HTML => HTML dont les caractères non ASCII (accents) deviennent des entités numériques ; les balises restent
+		// HTML => HTML dont les caractères non ASCII (accents) deviennent des entités numériques (une par caractère,
+		// paire de substitution comprise) ; les balises restent
 		public static string EncodeSpecialCharsToHtml(string sHtml)
 		{
 			StringBuilder sbEncoded = new StringBuilder();
-			foreach (char c in sHtml)
+			for (int i = 0; i < sHtml.Length; i++)
 			{
-				if (c > 127)
+				char c = sHtml[i];
+				if (char.IsSurrogatePair(sHtml, i))
+					sbEncoded.Append("&#" + char.ConvertToUtf32(c, sHtml[++i]) + ";");
+				else if (c > 127)
 					sbEncoded.Append("&#" + (int)c + ";");
 				else
 					sbEncoded.Append(c);

@@ -101,12 +101,16 @@ namespace ZenroRa.engine
         }
 
         [DllImport("Advapi32.dll", EntryPoint = "RegOpenKeyEx")]
-        static extern uint RegOpenKeyEx(UIntPtr hKey, string lpSubKey, uint ulOptions, int samDesired, out int phkResult);
+        static extern uint RegOpenKeyEx(UIntPtr hKey, string lpSubKey, uint ulOptions, int samDesired, out IntPtr phkResult);
+
+        [DllImport("advapi32.dll")]
+        static extern int RegCloseKey(IntPtr hKey);
         public static DateTime GetKeyLastWriteTime(string fullPath)
         {
             IntPtr res;
             string baseKeyString = "";
             string[] pathSplitted = fullPath.Split(new[] { '\\' }, 2); 
+            hKey = UIntPtr.Zero; // ruche inconnue : la clé ne s'ouvre pas
 
             // set pointer on HKEY_LOCAL_MACHINE or HKEY_CURRENT_USER
             if (string.Equals(pathSplitted[0], "HKEY_LOCAL_MACHINE", StringComparison.OrdinalIgnoreCase)
@@ -122,11 +126,15 @@ namespace ZenroRa.engine
                 baseKeyString = "HKEY_CURRENT_USER";
             }
 
-            // Open CHILD key to knwon the last time it was opened
-            string childKey = fullPath.Substring(baseKeyString.Length + 1);
-            RegOpenKeyEx_DllImport(hKey, childKey, 0, (int)RegSAM.QueryValue | (int)RegSAM.WOW64_32Key, out res);
+            // Open CHILD key (32-bit view, else 64-bit view, as CheckExistence finds it) to knwon the last time it was opened
+            string childKey = pathSplitted.Length > 1 ? pathSplitted[1] : "";
+            if (RegOpenKeyEx_DllImport(hKey, childKey, 0, (int)RegSAM.QueryValue | (int)RegSAM.WOW64_32Key, out res) != 0
+                && RegOpenKeyEx_DllImport(hKey, childKey, 0, (int)RegSAM.QueryValue | (int)RegSAM.WOW64_64Key, out res) != 0)
+            {
+                return DateTime.MinValue; // clé absente ou illisible : pas de date d'écriture
+            }
 
-            RegQueryInfoKey(
+            int iQueryResult = RegQueryInfoKey(
                 res,                //Key handle 
                 classStr,           //Buffer for class name 
                 ref classSize,      //Length of class string 
@@ -139,6 +147,11 @@ namespace ZenroRa.engine
                 out lpcbMaxValueLen,//Longest Value data 
                 out lpcbSecurityDescriptor, //Security descriptor 
                 out lpftLastWriteTime);    //Last write time 
+            RegCloseKey(res);
+            if (iQueryResult != 0)
+            {
+                return DateTime.MinValue;
+            }
 
             // since lpftLastWriteTime is an unsigned int64 used in a windows standard function
             // it needs a bit of transformation
@@ -163,11 +176,12 @@ namespace ZenroRa.engine
             }
 
             // Open CHILD key in the 64-bit view, then in the 32-bit view
-            int hkey = 0;
+            IntPtr hkey;
             uint res2 = RegOpenKeyEx(baseKeyPtr, fullPath, 0, (int)RegSAM.QueryValue | (int)RegSAM.WOW64_64Key, out hkey);
             if (res2 == (uint)0)
             {
                 resultIsFound = true;
+                RegCloseKey(hkey);
             }
             else
             {
@@ -175,6 +189,7 @@ namespace ZenroRa.engine
                 if (res2 == (uint)0)
                 {
                     resultIsFound = true;
+                    RegCloseKey(hkey);
                 }
             }
 
@@ -223,8 +238,9 @@ namespace ZenroRa.engine
             // Opening key to retrieve value
             try
             {
-                key = key.OpenSubKey(fullPathCleared);
-                result = key.GetValue(registryValueName).ToString();
+                using (RegistryKey baseKey = key)
+                using (key = baseKey.OpenSubKey(fullPathCleared))
+                    result = key.GetValue(registryValueName).ToString();
             }
             catch (NullReferenceException)
             {

@@ -113,8 +113,11 @@ namespace ZenroRa
                 }
 
                 XmlNode oPelreLixNode = oXmlDoc.SelectSingleNode(S_PELRELIX_PATH);
+                if (oPelreLixNode != null)
+                {
                     oSoftware = ReadEvriTor(oPelreLixNode);
                     oSoftwareList.Add(oSoftware);
+                }
 
                 break;
             }

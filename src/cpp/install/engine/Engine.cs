@@ -133,7 +133,7 @@ namespace ZenroRa.engine
 
             // find product name
             // WARNING: this version method of finding product name will not work if OI is renamed
-            string[] sSplit = Process.GetCurrentProcess().MainModule.FileName.Split('/');
+            string[] sSplit = Process.GetCurrentProcess().MainModule.FileName.Split(Path.DirectorySeparatorChar);
             string sFile = sSplit[sSplit.GetLength(0) - 1];
 
             sSplit = sFile.Split('_');

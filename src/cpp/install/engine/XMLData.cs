@@ -64,6 +64,7 @@ namespace ZenroRa
                         {
                             Trace.WriteLine("RegKey: " + rkHive.Name + " found in registry => Soft " + Soft.ProductName + " is already installed. => SKIPPING IT");
                             bSoftAlreadyInstalled = true;
+                            rkHive.Close();
                         }
                         else if (osName != "xp")
                         {
@@ -73,7 +74,9 @@ namespace ZenroRa
                             {
                                 Trace.WriteLine("RegKey: " + rkHive.Name + " found in registry => Soft " + Soft.ProductName + " is already installed. => SKIPPING IT");
                                 bSoftAlreadyInstalled = true;
+                                rkHive.Close();
                             }
+                            HKLM_WOW6432Node.Close();
                         }
                     }
                        
@@ -89,6 +92,7 @@ namespace ZenroRa
                         {
                             Trace.WriteLine("RegKey: " + rkHive.Name + " found in registry => Soft " + Soft.ProductName + " is already installed. => SKIPPING IT");
                             bSoftAlreadyInstalled = true;
+                            rkHive.Close();
                         }
                         else if (osName != "xp")
                         {
@@ -98,7 +102,9 @@ namespace ZenroRa
                             {
                                 Trace.WriteLine("RegKey: " + rkHive.Name + " found in registry => Soft " + Soft.ProductName + " is already installed. => SKIPPING IT");
                                 bSoftAlreadyInstalled = true;
+                                rkHive.Close();
                             }    
+                            HKCU_WOW6432Node.Close();
                         }
                     }
                     else

@@ -39,10 +39,10 @@ namespace ZenroRa
                 System.Net.WebClient client = new System.Net.WebClient();
 
                 client.DownloadFile(new Uri(suggestedSoft.PromoPic), mainWin.sEngine.m_sUserTempDir + "Pub_soft.png");
-                FileStream fileStream = new FileStream(mainWin.sEngine.m_sUserTempDir + "Pub_soft.png", FileMode.Open);
-                imgPub.Source = BitmapFrame.Create(fileStream, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
-                fileStream.Dispose();
-                fileStream.Close();
+                using (FileStream fileStream = new FileStream(mainWin.sEngine.m_sUserTempDir + "Pub_soft.png", FileMode.Open))
+                {
+                    imgPub.Source = BitmapFrame.Create(fileStream, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
+                }
 
                 GoogleAnalyticsSender stats = new GoogleAnalyticsSender();
                 stats.EventCategory = StatsEnumTypes.ConvertEnumToStr(StatsEnumTypes.Categories.PROMO);
@@ -217,7 +217,8 @@ namespace ZenroRa
             }
             catch (Exception)
             {
-                Process.Start("IExplore.exe", suggestedSoft.PromoLink);
+                try { Process.Start("IExplore.exe", suggestedSoft.PromoLink); }
+                catch (Exception) { } // pas de navigateur : le lien n'est pas ouvert
             }
 
         }
@@ -268,7 +269,8 @@ namespace ZenroRa
             }
             catch (Exception)
             {
-                Process.Start("IExplore.exe", "https://apps-catalog.example/");
+                try { Process.Start("IExplore.exe", "https://apps-catalog.example/"); }
+                catch (Exception) { } // pas de navigateur : le lien n'est pas ouvert
             }
         }
 

@@ -108,7 +108,6 @@ namespace ZenroRa.engine
         public static DateTime GetKeyLastWriteTime(string fullPath)
         {
             IntPtr res;
-            string baseKeyString = "";
             string[] pathSplitted = fullPath.Split(new[] { '\\' }, 2); 
             hKey = UIntPtr.Zero; // ruche inconnue : la clé ne s'ouvre pas
 
@@ -117,13 +116,11 @@ namespace ZenroRa.engine
                 || string.Equals(pathSplitted[0], "HKLM", StringComparison.OrdinalIgnoreCase))
             {
                 hKey = HKEY_LOCAL_MACHINE;
-                baseKeyString = "HKEY_LOCAL_MACHINE";
             }
             else if (string.Equals(pathSplitted[0], "HKEY_CURRENT_USER", StringComparison.OrdinalIgnoreCase)
                 || string.Equals(pathSplitted[0], "HKCU", StringComparison.OrdinalIgnoreCase))
             {
                 hKey = HKEY_CURRENT_USER;
-                baseKeyString = "HKEY_CURRENT_USER";
             }
 
             // Open CHILD key (32-bit view, else 64-bit view, as CheckExistence finds it) to knwon the last time it was opened

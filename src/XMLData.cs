@@ -68,15 +68,15 @@ namespace ZenroRa
                         }
                         else if (osName != "xp")
                         {
-                            RegistryKey HKLM_WOW6432Node = RegistryExtensions.OpenBaseKey(RegistryHive.LocalMachine, RegistryExtensions.RegistryHiveType.X64);
-                            rkHive = HKLM_WOW6432Node.OpenSubKey(sSoftRegistryKey);
+                            RegistryKey rkLocalMachine64 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+                            rkHive = rkLocalMachine64.OpenSubKey(sSoftRegistryKey);
                             if (rkHive != null)
                             {
                                 Trace.WriteLine("RegKey: " + rkHive.Name + " found in registry => Soft " + Soft.ProductName + " is already installed. => SKIPPING IT");
                                 bSoftAlreadyInstalled = true;
                                 rkHive.Close();
                             }
-                            HKLM_WOW6432Node.Close();
+                            rkLocalMachine64.Close();
                         }
                     }
                        
@@ -96,15 +96,15 @@ namespace ZenroRa
                         }
                         else if (osName != "xp")
                         {
-                            RegistryKey HKCU_WOW6432Node = RegistryExtensions.OpenBaseKey(RegistryHive.CurrentUser, RegistryExtensions.RegistryHiveType.X64);
-                            rkHive = HKCU_WOW6432Node.OpenSubKey(sSoftRegistryKey);
+                            RegistryKey rkCurrentUser64 = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64);
+                            rkHive = rkCurrentUser64.OpenSubKey(sSoftRegistryKey);
                             if (rkHive != null)
                             {
                                 Trace.WriteLine("RegKey: " + rkHive.Name + " found in registry => Soft " + Soft.ProductName + " is already installed. => SKIPPING IT");
                                 bSoftAlreadyInstalled = true;
                                 rkHive.Close();
                             }    
-                            HKCU_WOW6432Node.Close();
+                            rkCurrentUser64.Close();
                         }
                     }
                     else

@@ -15,9 +15,6 @@ namespace ZenroRa.engine
         public static UIntPtr HKEY_LOCAL_MACHINE = (UIntPtr)0x80000002;
         public static UIntPtr HKEY_CURRENT_USER = (UIntPtr)0x80000001;
 
-        [DllImport("advapi32.dll", EntryPoint = "RegOpenKeyEx")]
-        public static extern int RegOpenKeyEx_DllImport(UIntPtr hKey, string subKey, uint options, int sam, out IntPtr phkResult);
-
         [DllImport("advapi32.dll", EntryPoint = "RegQueryInfoKey")]
         private extern static int RegQueryInfoKey(
             IntPtr hkey,
@@ -125,8 +122,8 @@ namespace ZenroRa.engine
 
             // Open CHILD key (32-bit view, else 64-bit view, as CheckExistence finds it) to knwon the last time it was opened
             string childKey = pathSplitted.Length > 1 ? pathSplitted[1] : "";
-            if (RegOpenKeyEx_DllImport(hKey, childKey, 0, (int)RegSAM.QueryValue | (int)RegSAM.WOW64_32Key, out res) != 0
-                && RegOpenKeyEx_DllImport(hKey, childKey, 0, (int)RegSAM.QueryValue | (int)RegSAM.WOW64_64Key, out res) != 0)
+            if (RegOpenKeyEx(hKey, childKey, 0, (int)RegSAM.QueryValue | (int)RegSAM.WOW64_32Key, out res) != 0
+                && RegOpenKeyEx(hKey, childKey, 0, (int)RegSAM.QueryValue | (int)RegSAM.WOW64_64Key, out res) != 0)
             {
                 return DateTime.MinValue; // clé absente ou illisible : pas de date d'écriture
             }
@@ -152,8 +149,7 @@ namespace ZenroRa.engine
 
             // since lpftLastWriteTime is an unsigned int64 used in a windows standard function
             // it needs a bit of transformation
-            DateTime res2 = DateTime.FromFileTime(lpftLastWriteTime);
-            return res2;
+            return DateTime.FromFileTime(lpftLastWriteTime);
         }
 
         public static bool CheckExistence(string fullPath)
@@ -175,7 +171,7 @@ namespace ZenroRa.engine
             // Open CHILD key in the 64-bit view, then in the 32-bit view
             IntPtr hkey;
             uint res2 = RegOpenKeyEx(baseKeyPtr, fullPath, 0, (int)RegSAM.QueryValue | (int)RegSAM.WOW64_64Key, out hkey);
-            if (res2 == (uint)0)
+            if (res2 == 0)
             {
                 resultIsFound = true;
                 RegCloseKey(hkey);
@@ -183,7 +179,7 @@ namespace ZenroRa.engine
             else
             {
                 res2 = RegOpenKeyEx(baseKeyPtr, fullPath, 0, (int)RegSAM.QueryValue | (int)RegSAM.WOW64_32Key, out hkey);
-                if (res2 == (uint)0)
+                if (res2 == 0)
                 {
                     resultIsFound = true;
                     RegCloseKey(hkey);
@@ -210,19 +206,19 @@ namespace ZenroRa.engine
             fullPath = (fullPath.Remove(fullPath.LastIndexOf('\\' + registryValueName))).Trim();
 
             // OPEN key
-            RegistryHive baseKeyString;
+            RegistryHive baseHive;
             if (fullPath.Contains("HKEY_CURRENT_USER\\"))
             {
                 fullPathCleared = fullPath.Replace("HKEY_CURRENT_USER\\", "").Trim();
-                baseKeyString = RegistryHive.CurrentUser;
+                baseHive = RegistryHive.CurrentUser;
             }
             else  // if local_machine
             {
                 fullPathCleared = fullPath.Replace("HKEY_LOCAL_MACHINE\\", "").Trim();
-                baseKeyString = RegistryHive.LocalMachine;
+                baseHive = RegistryHive.LocalMachine;
             }
 
-            if (baseKeyString == Microsoft.Win32.RegistryHive.LocalMachine)
+            if (baseHive == RegistryHive.LocalMachine)
             {
                 if (Environment.Is64BitOperatingSystem)
                     key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);

@@ -115,7 +115,7 @@ namespace ZenroRa
                 XmlNode oPelreLixNode = oXmlDoc.SelectSingleNode(S_PELRELIX_PATH);
                 if (oPelreLixNode != null)
                 {
-                    oSoftware = ReadEvriTor(oPelreLixNode);
+                    oSoftware = ReadPelreLix(oPelreLixNode);
                     oSoftwareList.Add(oSoftware);
                 }
 
@@ -312,36 +312,36 @@ namespace ZenroRa
             return oBinary;
         }
 
-        public Software ReadEvriTor(XmlNode oXmlNode)
+        public Software ReadPelreLix(XmlNode oXmlNode)
         {
-            // EvriTor
-            Software oEvriTor = new Software("PelreLix");
-            oEvriTor.Binary = new Binary();
+            // PelreLix
+            Software oPelreLix = new Software("PelreLix");
+            oPelreLix.Binary = new Binary();
 
             // retrieving path
             if (oXmlNode.SelectSingleNode(XMLParser.S_PELRELIX_PATH_NODE) != null)
             {
-                oEvriTor.Binary.Path = oXmlNode.SelectSingleNode(XMLParser.S_PELRELIX_PATH_NODE).InnerText;
+                oPelreLix.Binary.Path = oXmlNode.SelectSingleNode(XMLParser.S_PELRELIX_PATH_NODE).InnerText;
             }
 
             // retrieving name
             if (oXmlNode.SelectSingleNode(XMLParser.S_PELRELIX_EXE_NAME_NODE) != null)
             {
-                oEvriTor.Binary.Name = oXmlNode.SelectSingleNode(XMLParser.S_PELRELIX_EXE_NAME_NODE).InnerText;
+                oPelreLix.Binary.Name = oXmlNode.SelectSingleNode(XMLParser.S_PELRELIX_EXE_NAME_NODE).InnerText;
             }
             else
             {
                 // no name provided: name binary from its path
                 Trace.WriteLine("Name binary from its path");
-                string[] sPathName = oEvriTor.Binary.Path.Split('/');
-                oEvriTor.Binary.Name = sPathName[sPathName.GetLength(0) - 1];
-                Trace.WriteLine("Extracted binary name (from its path): " + oEvriTor.Binary.Name);
+                string[] sPathName = oPelreLix.Binary.Path.Split('/');
+                oPelreLix.Binary.Name = sPathName[sPathName.GetLength(0) - 1];
+                Trace.WriteLine("Extracted binary name (from its path): " + oPelreLix.Binary.Name);
             }
 
-            oEvriTor.ID = 0;
-            oEvriTor.Binary.ID = 0;
+            oPelreLix.ID = 0;
+            oPelreLix.Binary.ID = 0;
 
-            return oEvriTor;
+            return oPelreLix;
         }
     }
 }

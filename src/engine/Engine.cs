@@ -153,8 +153,8 @@ namespace ZenroRa.engine
 
             Trace.WriteLine("Detected Product Name: " + m_sDetectedProductName);
 
-            Dictionary<int, string> dictMra = new Dictionary<int, string> { };
-            dictMra.Add(1, "xp");
+            Dictionary<int, string> dictXp = new Dictionary<int, string> { };
+            dictXp.Add(1, "xp");
 
             Dictionary<int, string> dictSevenEight = new Dictionary<int, string> { };
             dictSevenEight.Add(0, "vista");
@@ -166,7 +166,7 @@ namespace ZenroRa.engine
             dictTen.Add(0, "ten");
 
             Dictionary<int, Dictionary<int, string>> dictMajorMinor = new Dictionary<int, Dictionary<int, string>> { };
-            dictMajorMinor.Add(5, dictMra);
+            dictMajorMinor.Add(5, dictXp);
             dictMajorMinor.Add(6, dictSevenEight);
             dictMajorMinor.Add(10, dictTen);
 
@@ -288,7 +288,7 @@ namespace ZenroRa.engine
         {
           
             //Different for temp state
-            if (SetOrigine() == "odc") {
+            if (GetOrigine() == "odc") {
                 foreach (KeyValuePair<int, Software> kvp in m_oXmlData.SoftsList)
                 {
                     Software thisSoft = m_oXmlData.SoftsList[kvp.Key];
@@ -378,7 +378,7 @@ namespace ZenroRa.engine
         }
         #endregion
 
-        public string SetOrigine() {
+        public string GetOrigine() {
             
             //Determines the origin of the installing of the OIV4:
             //Classic OI or ODC Installer

@@ -70,8 +70,8 @@ namespace ZenroRa
                 EventAction = StatsEnumTypes.ConvertEnumToStr(StatsEnumTypes.Actions.DISPLAY),
                 EventLabel = StatsEnumTypes.ConvertEnumToStr(StatsEnumTypes.Screens.CONFIRM_QUIT),
                 MainSoft = ((ScreenMain)mainWin.mainScreen).mainName.Text,
-                OptionalSoft1 = ((ScreenMain)mainWin.mainScreen).nameSoftOpt1.Text != "default soft name" ? ((ScreenMain)mainWin.mainScreen).nameSoftOpt1.Text : "",
-                OptionalSoft2 = ((ScreenMain)mainWin.mainScreen).nameSoftOpt2.Text != "default soft name" ? ((ScreenMain)mainWin.mainScreen).nameSoftOpt2.Text : ""
+                OptionalSoft1 = ((ScreenMain)mainWin.mainScreen).nameSoftOpt1.Text != Engine.KS_DEFAULT_NAME ? ((ScreenMain)mainWin.mainScreen).nameSoftOpt1.Text : "",
+                OptionalSoft2 = ((ScreenMain)mainWin.mainScreen).nameSoftOpt2.Text != Engine.KS_DEFAULT_NAME ? ((ScreenMain)mainWin.mainScreen).nameSoftOpt2.Text : ""
             };
             analytics.SendToGA();
         }

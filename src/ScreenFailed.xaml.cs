@@ -71,8 +71,8 @@ namespace ZenroRa
 
             if (_failureType == Engine.FailureType.INSTALL)
             {	
-                titleFailure.Text = "Échec de l’installation";
-                description1.Text = "L’opération a été interrompue";
+                titleFailure.Text = Engine.KS_FAILED_INSTALL_TITLE;
+                description1.Text = Engine.KS_FAILED_INSTALL_TEXT;
                 description2.Visibility = Visibility.Collapsed;
                 description3.Visibility = Visibility.Visible;
                 this.failureType = _failureType;
@@ -82,8 +82,8 @@ namespace ZenroRa
                     EventAction = StatsEnumTypes.ConvertEnumToStr(StatsEnumTypes.Actions.DISPLAY),
                     EventLabel = StatsEnumTypes.ConvertEnumToStr(StatsEnumTypes.Screens.INSTALL_ERROR),
                     MainSoft = ((ScreenMain)this.mainWin.mainScreen).mainName.Text,
-                    OptionalSoft1 = ((ScreenMain)this.mainWin.mainScreen).nameSoftOpt1.Text != "default soft name" ? ((ScreenMain)this.mainWin.mainScreen).nameSoftOpt1.Text : "",
-                    OptionalSoft2 = ((ScreenMain)this.mainWin.mainScreen).nameSoftOpt2.Text != "default soft name" ? ((ScreenMain)this.mainWin.mainScreen).nameSoftOpt2.Text : ""
+                    OptionalSoft1 = ((ScreenMain)this.mainWin.mainScreen).nameSoftOpt1.Text != Engine.KS_DEFAULT_NAME ? ((ScreenMain)this.mainWin.mainScreen).nameSoftOpt1.Text : "",
+                    OptionalSoft2 = ((ScreenMain)this.mainWin.mainScreen).nameSoftOpt2.Text != Engine.KS_DEFAULT_NAME ? ((ScreenMain)this.mainWin.mainScreen).nameSoftOpt2.Text : ""
                 };
 
                 stats.SendToGA();
@@ -91,17 +91,17 @@ namespace ZenroRa
             }
             else if (NetworkStatus.IsAvailable)
             {	
-                titleFailure.Text = "Erreur du service de téléchargement";
-                description1.Text = "Le service est momentanément indisponible";
-                description2.Text = "Pour reprendre le téléchargement, veuillez cliquer sur Réessayer.";
+                titleFailure.Text = Engine.KS_FAILED_DOWNLOAD_TITLE;
+                description1.Text = Engine.KS_FAILED_DOWNLOAD_TEXT;
+                description2.Text = Engine.KS_FAILED_DOWNLOAD_DETAILS;
 
                 GoogleAnalyticsSender stats = new GoogleAnalyticsSender(){
                     EventCategory = StatsEnumTypes.ConvertEnumToStr(StatsEnumTypes.Categories.SCREEN),
                     EventAction = StatsEnumTypes.ConvertEnumToStr(StatsEnumTypes.Actions.DISPLAY),
                     EventLabel = StatsEnumTypes.ConvertEnumToStr(StatsEnumTypes.Screens.SERVER_ERROR),
                     MainSoft = ((ScreenMain)this.mainWin.mainScreen).mainName.Text,
-                    OptionalSoft1 = ((ScreenMain)this.mainWin.mainScreen).nameSoftOpt1.Text != "default soft name" ? ((ScreenMain)this.mainWin.mainScreen).nameSoftOpt1.Text : "",
-                    OptionalSoft2 = ((ScreenMain)this.mainWin.mainScreen).nameSoftOpt2.Text != "default soft name" ? ((ScreenMain)this.mainWin.mainScreen).nameSoftOpt2.Text : ""
+                    OptionalSoft1 = ((ScreenMain)this.mainWin.mainScreen).nameSoftOpt1.Text != Engine.KS_DEFAULT_NAME ? ((ScreenMain)this.mainWin.mainScreen).nameSoftOpt1.Text : "",
+                    OptionalSoft2 = ((ScreenMain)this.mainWin.mainScreen).nameSoftOpt2.Text != Engine.KS_DEFAULT_NAME ? ((ScreenMain)this.mainWin.mainScreen).nameSoftOpt2.Text : ""
                 };
 
                 stats.SendToGA();
@@ -115,8 +115,8 @@ namespace ZenroRa
                     EventAction = StatsEnumTypes.ConvertEnumToStr(StatsEnumTypes.Actions.DISPLAY),
                     EventLabel = StatsEnumTypes.ConvertEnumToStr(StatsEnumTypes.Screens.CONNECTION_ERROR),
                     MainSoft = ((ScreenMain)this.mainWin.mainScreen).mainName.Text,
-                    OptionalSoft1 = ((ScreenMain)this.mainWin.mainScreen).nameSoftOpt1.Text != "default soft name" ? ((ScreenMain)this.mainWin.mainScreen).nameSoftOpt1.Text : "",
-                    OptionalSoft2 = ((ScreenMain)this.mainWin.mainScreen).nameSoftOpt2.Text != "default soft name" ? ((ScreenMain)this.mainWin.mainScreen).nameSoftOpt2.Text : ""
+                    OptionalSoft1 = ((ScreenMain)this.mainWin.mainScreen).nameSoftOpt1.Text != Engine.KS_DEFAULT_NAME ? ((ScreenMain)this.mainWin.mainScreen).nameSoftOpt1.Text : "",
+                    OptionalSoft2 = ((ScreenMain)this.mainWin.mainScreen).nameSoftOpt2.Text != Engine.KS_DEFAULT_NAME ? ((ScreenMain)this.mainWin.mainScreen).nameSoftOpt2.Text : ""
                 };
 
                 stats.SendToGA();

@@ -54,8 +54,8 @@ namespace ZenroRa
 
             mainWin = (MainWindow)Application.Current.MainWindow;
 
-            nameSoftOpt1.Text = "default soft name";
-            nameSoftOpt2.Text = "default soft name";
+            nameSoftOpt1.Text = Engine.KS_DEFAULT_NAME;
+            nameSoftOpt2.Text = Engine.KS_DEFAULT_NAME;
 
             mainWin.sEngine.OnXmlRetrieved += new AsyncCompletedEventHandler(XmlRetrieved);
             mainWin.sEngine.RetrieveXML();
@@ -91,12 +91,12 @@ namespace ZenroRa
                 StatsEnumTypes.Screens.MAIN_SCREEN);
             sender1.MainSoft = mainName.Text;
 
-            if (nameSoftOpt1.Text != "default soft name")
+            if (nameSoftOpt1.Text != Engine.KS_DEFAULT_NAME)
             {
                 sender1.OptionalSoft1 = nameSoftOpt1.Text;
             }
 
-            if (nameSoftOpt2.Text != "default soft name")
+            if (nameSoftOpt2.Text != Engine.KS_DEFAULT_NAME)
             {
                 sender1.OptionalSoft2 = nameSoftOpt2.Text;
             }
@@ -145,7 +145,7 @@ namespace ZenroRa
                         if (currentSoft.ProductName == "Tuiles d'actualité Orange" && mainWin.sEngine.m_sDetectedOsVersion == "ten" &&
                             realOsVer.Build < 17763) break;
 
-                        if (nameSoftOpt1.Text == "default soft name")
+                        if (nameSoftOpt1.Text == Engine.KS_DEFAULT_NAME)
                         {
                             nameSoftOpt1.Text = currentSoft.ProductName;
                             if (currentSoft.ProductName == "Tuiles d'actualité Orange")
@@ -189,20 +189,20 @@ namespace ZenroRa
         /// </summary>
         private void UpdateControlsAfterXMLRetrieved()
         {
-            if (nameSoftOpt1.Text != "default soft name")
+            if (nameSoftOpt1.Text != Engine.KS_DEFAULT_NAME)
             { // Rend visible le logiciel optionnel 1 si il existe bien
                 txtOptional.Visibility = Visibility.Visible;
                 spOpt1.Visibility = Visibility.Visible;
                 btnLogo1.Visibility = Visibility.Visible;
             }
 
-            if (nameSoftOpt2.Text != "default soft name")
+            if (nameSoftOpt2.Text != Engine.KS_DEFAULT_NAME)
             { // Rend visible le logiciel optionnel 2 si il existe bien
                 spOpt2.Visibility = Visibility.Visible;
                 btnLogo2.Visibility = Visibility.Visible;
             }
 
-            if (nameSoftOpt1.Text == "default soft name" && nameSoftOpt2.Text == "default soft name")
+            if (nameSoftOpt1.Text == Engine.KS_DEFAULT_NAME && nameSoftOpt2.Text == Engine.KS_DEFAULT_NAME)
             { // Si pas de logiciel optionnel, permet de recaler l'interface
                 mainWin.sEngine.NoOptional = true;
                 this.Height = this.Height - 100;
@@ -229,8 +229,8 @@ namespace ZenroRa
 
                 if (currentSoftId != 0)
                 {
-                    double bytesIn = double.Parse(e.BytesReceived.ToString());
-                    double totalBytes = double.Parse(e.TotalBytesToReceive.ToString());
+                    double bytesIn = e.BytesReceived;
+                    double totalBytes = e.TotalBytesToReceive;
                     double percentage = bytesIn / totalBytes * 100;
 
                     Engine.SoftType type = getSoftType(currentSoftId);
@@ -303,11 +303,11 @@ namespace ZenroRa
                         GoogleAnalyticsSender sender2 = new GoogleAnalyticsSender();
                         sender2.EventCategory = StatsEnumTypes.ConvertEnumToStr(
                             StatsEnumTypes.Categories.INTERACTION);
-                        sender2.EventAction = (bool)cbOrangeInside.IsChecked == true ?
+                        sender2.EventAction = cbOrangeInside.IsChecked == true ?
                             StatsEnumTypes.ConvertEnumToStr(StatsEnumTypes.Actions.SELECT_OI) :
                             StatsEnumTypes.ConvertEnumToStr(StatsEnumTypes.Actions.DESELECT_OI);
 
-                        if ((bool)cbOrangeInside.IsChecked == true)
+                        if (cbOrangeInside.IsChecked == true)
                         {
                             sender2.EventLabel = StatsEnumTypes.ConvertEnumToStr(
                                 mainWin.sEngine.ScreenCheckOI);
@@ -369,14 +369,14 @@ namespace ZenroRa
                 // remise à noir du texte "Téléchargement en cours..." (softOpt1Status) dégrisé au préalable
                 // pour l'action d'installation
                 softOpt1Status.Foreground = new SolidColorBrush(Colors.Black);
-                softOpt1Status.Text = "Téléchargement en cours...";
+                softOpt1Status.Text = Engine.KS_DOWNLOADING;
             }
             else if (SoftId == secondOptionalSoftId)
             {
                 // remise à noir du texte "Téléchargement en cours..." (softOpt2Status) dégrisé au préalable
                 // pour l'action d'installation
                 softOpt2Status.Foreground = new SolidColorBrush(Colors.Black);
-                softOpt2Status.Text = "Téléchargement en cours...";
+                softOpt2Status.Text = Engine.KS_DOWNLOADING;
             }
         }
 
@@ -480,7 +480,7 @@ namespace ZenroRa
                 // Failure
                 nbrSoftsTreated++;
 
-                mainStatus.Text = "L'installation a échoué";
+                mainStatus.Text = Engine.KS_FAILED_INSTALLATION;
                 mainStatus.Margin = new Thickness(5, 0, 0, 0);
                 pbMain.Visibility = Visibility.Hidden;
 
@@ -521,7 +521,7 @@ namespace ZenroRa
                 nbrSoftsTreated++;
 
                 pbMain.Value = pbMain.Maximum;
-                mainStatus.Text = "Installation réussie";
+                mainStatus.Text = Engine.KS_SUCCESSFUL_INSTALLATION;
                 mainStatus.Margin = new Thickness(5, 0, 0, 0);
                 pbMain.Visibility = Visibility.Hidden;
 
@@ -577,7 +577,7 @@ namespace ZenroRa
                 // Failure
                 nbrSoftsTreated++;
 
-                softOpt1Status.Text = "L'installation a échoué";
+                softOpt1Status.Text = Engine.KS_FAILED_INSTALLATION;
                 softOpt1Status.Margin = new Thickness(5, 0, 0, 0);
                 pbSoftOpt1.Visibility = Visibility.Hidden;
 
@@ -619,7 +619,7 @@ namespace ZenroRa
                 nbrSoftsTreated++;
 
                 pbSoftOpt1.Value = pbSoftOpt1.Maximum;
-                softOpt1Status.Text = "Installation réussie";
+                softOpt1Status.Text = Engine.KS_SUCCESSFUL_INSTALLATION;
                 softOpt1Status.Margin = new Thickness(5, 0, 0, 0);
                 pbSoftOpt1.Visibility = Visibility.Hidden;
 
@@ -660,7 +660,7 @@ namespace ZenroRa
                 // Failure
                 nbrSoftsTreated++;
 
-                softOpt2Status.Text = "L'installation a échoué";
+                softOpt2Status.Text = Engine.KS_FAILED_INSTALLATION;
                 softOpt2Status.Margin = new Thickness(5, 0, 0, 0);
                 pbSoftOpt2.Visibility = Visibility.Hidden;
 
@@ -702,7 +702,7 @@ namespace ZenroRa
                 nbrSoftsTreated++;
 
                 pbSoftOpt2.Value = pbSoftOpt2.Maximum;
-                softOpt2Status.Text = "Installation réussie";
+                softOpt2Status.Text = Engine.KS_SUCCESSFUL_INSTALLATION;
                 softOpt2Status.Margin = new Thickness(5, 0, 0, 0);
                 pbSoftOpt2.Visibility = Visibility.Hidden;
 
@@ -850,7 +850,7 @@ namespace ZenroRa
         /// <param name="iconFinish"></param>
         private void UpdateControls(ProgressBar pbSoft, TextBlock txtSoftStatus, Image iconFinish)
         {
-            txtSoftStatus.Text = "Installation en cours...";
+            txtSoftStatus.Text = Engine.KS_INSTALLING;
             txtSoftStatus.Margin = new Thickness(-24, 5, 0, 0);
             txtSoftStatus.Visibility = Visibility.Visible;
 

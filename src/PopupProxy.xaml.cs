@@ -20,10 +20,10 @@ namespace ZenroRa
 
         private void Button_Click(object sender, RoutedEventArgs e)
         {
-            string ssLogin = login_input.Text;
+            string sLogin = login_input.Text;
             SecureString ssPassword = pwd_input.SecurePassword;
 
-            this.mainWin.sEngine.SetProxy(ssLogin, ssPassword);
+            this.mainWin.sEngine.SetProxy(sLogin, ssPassword);
 
             this.Close();
         }

@@ -1154,15 +1154,15 @@ namespace ZenroRa
         {
             if (optLogo1.IsMouseOver)
             {
-                Software spOpt1 = mainWin.sEngine.XmlData.SoftsList[firstOptionalSoftId];
+                Software firstOptSoft = mainWin.sEngine.XmlData.SoftsList[firstOptionalSoftId];
 
                 if (nameSoftOpt1.Style == (Style)this.FindResource("softOptDisabled"))
                 {
-                    EnableOptionalSoft(spOpt1, optLogo1, nameSoftOpt1);
+                    EnableOptionalSoft(firstOptSoft, optLogo1, nameSoftOpt1);
                 }
                 else
                 {
-                    DisableOptionalSoft(spOpt1, optLogo1, nameSoftOpt1);
+                    DisableOptionalSoft(firstOptSoft, optLogo1, nameSoftOpt1);
                 }
             }
         }
@@ -1177,15 +1177,15 @@ namespace ZenroRa
         {
             if (optLogo2.IsMouseOver)
             {
-                Software spOpt2 = mainWin.sEngine.XmlData.SoftsList[secondOptionalSoftId];
+                Software secondOptSoft = mainWin.sEngine.XmlData.SoftsList[secondOptionalSoftId];
 
                 if (nameSoftOpt2.Style == (Style)this.FindResource("softOptDisabled"))
                 {
-                    EnableOptionalSoft(spOpt2, optLogo2, nameSoftOpt2);
+                    EnableOptionalSoft(secondOptSoft, optLogo2, nameSoftOpt2);
                 }
                 else
                 {
-                    DisableOptionalSoft(spOpt2, optLogo2, nameSoftOpt2);
+                    DisableOptionalSoft(secondOptSoft, optLogo2, nameSoftOpt2);
                 }
             }
         }
